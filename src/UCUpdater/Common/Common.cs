@@ -1,0 +1,16 @@
+using UCUpdater.Lip;
+using UCUpdater.UCPacket.UHCP;
+
+namespace UCUpdater.UCUpdater.Common
+{
+	/// <summary>
+	/// 共通クラス
+	/// </summary>
+	internal class Common
+	{	
+		//一MBのバイト数
+		public static long MBByte = 1048576;
+		//ログのファイル名
+		public static string LOG_FILE_NAME = "UCLog.txt";
+	}
+} // UCUpdater.UCUpdater.Common
