@@ -48,9 +48,11 @@ namespace UCUpdater
 
                         if(File.Exists(path) && File.Exists(patchPath))
                         {
+                            bool hashMatched;
                             using(FileStream openStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+                                hashMatched = Lip.Crypto.CompareHash(mDownloadInfo.FileInfoMapHash, openStream); //!< closed before StartChecking opens it again
                             {
-                                if(Lip.Crypto.CompareHash(mDownloadInfo.FileInfoMapHash, openStream))
+                                if(hashMatched)
                                 {
                                     DownLoadPatchFileInfoMap(mDownloadInfo);
 
@@ -98,9 +100,9 @@ namespace UCUpdater
         }
 
         //!< load path file info map
-        FileInfoMap.PatchFileInfoMap LoadPatchFileMap(string _gameID, int _version)
+        UCUpdater.FileInfoMap.PatchFileInfoMap LoadPatchFileMap(string _gameID, int _version)
         {
-            FileInfoMap.PatchFileInfoMap map = new FileInfoMap.PatchFileInfoMap();
+            UCUpdater.FileInfoMap.PatchFileInfoMap map = new UCUpdater.FileInfoMap.PatchFileInfoMap();
             map.LoadPatchFileInfoMap(_gameID, _version);
             return map;
         }
@@ -371,7 +373,7 @@ namespace UCUpdater
                 long patchFileSize = 0;
                 try
                 {
-                    FileInfoMap.PatchFileInfo updatedFileInfo = new FileInfoMap.PatchFileInfo();
+                    UCUpdater.FileInfoMap.PatchFileInfo updatedFileInfo = new UCUpdater.FileInfoMap.PatchFileInfo();
                     if(mPatchInfoMap.PatchFileInfoDic.TryGetValue(tempInfo.FilePath + information.FileName, out updatedFileInfo))
                     {
                         patchFileSize = updatedFileInfo.FileSize;
@@ -504,7 +506,7 @@ namespace UCUpdater
                             downloadFileInfo = new System.IO.FileInfo(information.FilePath + cachingName);
 
                             long splitZSize = 0;
-                            FileInfoMap.PatchFileInfo pathReadInfo = new FileInfoMap.PatchFileInfo();
+                            UCUpdater.FileInfoMap.PatchFileInfo pathReadInfo = new UCUpdater.FileInfoMap.PatchFileInfo();
                             if(mPatchInfoMap.AllPatchFileInfoDic.TryGetValue(tempInfo.FilePath + cachingName, out pathReadInfo))
                             {
                                 splitZSize = pathReadInfo.FileSize;
@@ -862,7 +864,7 @@ namespace UCUpdater
         private DownloadInfo mDownloadInfo;
         private FileInfoMap mInfoMap;
 
-        private FileInfoMap.PatchFileInfoMap mPatchInfoMap;
+        private UCUpdater.FileInfoMap.PatchFileInfoMap mPatchInfoMap;
         private Queue<FileInfo> mPatchFileQueue;
         private long mTotalPatchFileSize;
 

@@ -176,17 +176,17 @@ namespace UCUpdater
         {
             if (e != null)
             {
-                mUpdater.ReceiveMsg(new ErrorMsg(UC_ERROR_CODE.UC_ERR_SERVER_CONNECT, e.ErrorCode, "NetExceptionLog : " + e.Message));
+                mUpdater.ReceiveMsg(new ErrorMsg(UC_ERROR_CODE.UC_ERR_UPDATE_CONNECT, e.ErrorCode, "NetExceptionLog : " + e.Message));
             }
             else
             {
-                mUpdater.ReceiveMsg(new ErrorMsg(UC_ERROR_CODE.UC_ERR_SERVER_CONNECT, 0, "NetExceptionLog"));
+                mUpdater.ReceiveMsg(new ErrorMsg(UC_ERROR_CODE.UC_ERR_UPDATE_CONNECT, 0, "NetExceptionLog"));
             }
         }
 
         protected void NetExceptionLog()
         {
-            mUpdater.ReceiveMsg(new ErrorMsg(UC_ERROR_CODE.UC_ERR_SERVER_CONNECT, 1005, "NetExceptionLog"));
+            mUpdater.ReceiveMsg(new ErrorMsg(UC_ERROR_CODE.UC_ERR_UPDATE_CONNECT, 1005, "NetExceptionLog"));
         }
 
         protected void Send(PacketPack _pack)

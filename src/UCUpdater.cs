@@ -24,7 +24,13 @@ namespace UCUpdater
 		UC_ERR_CHANGED_PATCHFILE,	//패치 파일 손상
 		UC_ERR_SAVE_VERSION,		//버전 저장 에러
 		UC_ERR_WRITE_ATTRIBUTE,		//파일 속성 쓰기 에러
-		UC_ERR_FIND_ATTRIBUTE		//파일 속성 읽기 에러
+		UC_ERR_FIND_ATTRIBUTE,		//파일 속성 읽기 에러
+		UC_ERR_NULL_PARAMETER,
+		UC_ERR_FILE_DECOMPRESS,
+		UC_ERR_HASH_COMPARE,
+		UC_ERR_FILE_WRITE,
+		UC_ERR_NOT_EXISTS_UNPATCHED_FILES,
+		UC_ERR_PACKET_DISASSEMBLE
 	}
 
 	/**
@@ -34,6 +40,8 @@ namespace UCUpdater
 	{
 		UC_HAPPEN_PATCH_DEFLAY,			// 패치하다가 지연 발생
 		UC_END_DOWNLOAD_PROGRESS,		//일반적인 다운로드 종료
+		UC_START_DOWNLOAD,
+		UC_START_DECOMPRESS,
 	}
 
 	public enum UC_STATE_CODE

@@ -1,11 +1,27 @@
 using System.Collections.Generic;
-using UCPACKET;
 using UCUpdater.Lip;
 
 
 // C# UC Message
 namespace UCUpdater
 {
+    /// <summary>
+    /// Message types, one per message class below and per Updater.ProcessMsg case.
+    /// </summary>
+    enum EMSG_UC
+    {
+        PACKET_START,
+        PACKET_PROCESS,
+        CHECK_START,
+        CHECKING,
+        CHECKED,
+        HTTP_START,
+        HTTP_DOWNLOADING,
+        HTTP_PROCESS,
+        ERROR_CODE,
+        VERSION_ERROR,
+    }
+
     /// <summary>
     /// UC Message Base 클래스
     /// </summary>

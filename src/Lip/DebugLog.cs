@@ -56,7 +56,7 @@ namespace UCUpdater.Lip
 				{
                     if (UCPath.LogPath != null)
                     {
-                        FileInfo _logInfo = new FileInfo(UCPath.LogPath);
+                        System.IO.FileInfo _logInfo = new System.IO.FileInfo(UCPath.LogPath);
                         // Once the log passes 1 MB (1048576 bytes) it is deleted and recreated
                         // empty before appending.
                         if (_logInfo.Length > global::UCUpdater.UCUpdater.Common.Common.MBByte)

@@ -1,4 +1,3 @@
-using UCUpdater.UCPacket.UHCP;
 
 namespace UCUpdater.Lip
 {

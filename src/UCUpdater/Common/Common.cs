@@ -1,5 +1,4 @@
 using UCUpdater.Lip;
-using UCUpdater.UCPacket.UHCP;
 
 namespace UCUpdater.UCUpdater.Common
 {
