@@ -507,7 +507,7 @@ namespace UCUpdater
 
                             long splitZSize = 0;
                             UCUpdater.FileInfoMap.PatchFileInfo pathReadInfo = new UCUpdater.FileInfoMap.PatchFileInfo();
-                            if(mPatchInfoMap.AllPatchFileInfoDic.TryGetValue(tempInfo.FilePath + cachingName, out pathReadInfo))
+                            if(mPatchInfoMap.AllPatchFileInfoDic.TryGetValue(tempInfo.FilePath + downloadFileName, out pathReadInfo))
                             {
                                 splitZSize = pathReadInfo.FileSize;
                             }

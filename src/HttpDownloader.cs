@@ -100,9 +100,8 @@ namespace UCUpdater
             Updater.UpdateLogSrvErrorMsg = "";
 
             bool ret = false;
-            // Starts at 1 with an exclusive bound, so RetryCount 1 makes no attempt and RetryCount
-            // 3 makes two.
-            for (uint i = 1; i < sRetryCnt; i++)
+            // Makes RetryCount + 1 attempts, as the other overload does: RetryCount 1 makes two.
+            for (uint i = 0; i <= sRetryCnt; i++)
             {
                 if (WebClientDownload(uri, dest) == false)
                 {

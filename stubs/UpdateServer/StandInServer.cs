@@ -71,6 +71,12 @@ namespace UpdateServer
             try { mHttp.Close(); } catch (Exception) { }
         }
 
+        /// <summary>Takes the repository and the update-log server down; the update server stays.</summary>
+        public void StopRepository()
+        {
+            mHttp.Close();
+        }
+
         public static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
