@@ -35,7 +35,7 @@ namespace UpdateServer
         public int HttpPort { get; private set; }
         /// <summary>Update-log records as they were POSTed.</summary>
         public List<string> LogRecords { get; private set; }
-        /// <summary>Repository paths requested, as "GET path" lines.</summary>
+        /// <summary>Repository paths requested, as "GET path" lines with the Range header if any.</summary>
         public List<string> Requests { get; private set; }
 
         private TcpListener mTcp;
@@ -200,8 +200,9 @@ namespace UpdateServer
                     return;
                 }
                 string path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath);
+                string range = context.Request.Headers["Range"];
                 lock (Requests)
-                    Requests.Add("GET " + path);
+                    Requests.Add("GET " + path + (range == null ? "" : " Range: " + range));
                 string file = Path.GetFullPath(Path.Combine(Settings.RepositoryRoot, path.TrimStart('/')));
                 if (!file.StartsWith(Path.GetFullPath(Settings.RepositoryRoot)) || !File.Exists(file))
                 {
@@ -210,7 +211,6 @@ namespace UpdateServer
                 }
                 byte[] data = File.ReadAllBytes(file);
                 long offset = 0;
-                string range = context.Request.Headers["Range"];
                 if (range != null && range.StartsWith("bytes=") && range.EndsWith("-"))
                 {
                     offset = long.Parse(range.Substring(6, range.Length - 7));

@@ -73,8 +73,8 @@ namespace UCUpdater.Tests
                 h.Serve(new PublishOptions { PartSize = 7000, CdnCache = true });
                 Assert.Equal(UC_STATE_CODE.UC_COMPLETE, h.Run(h.Config()));
                 h.AssertInstalled();
-                Assert.Contains("GET /game1/3/Patch/Zip/readme.txt.zip".Replace("Zip/", "Zip/3_"), h.Server.Requests);
-                Assert.Contains("GET /game1/3/Patch/Zip/data/3_a.bin.z01", h.Server.Requests);
+                Assert.Contains(h.Server.Requests, r => r.StartsWith("GET /game1/3/Patch/Zip/3_readme.txt.zip"));
+                Assert.Contains(h.Server.Requests, r => r.StartsWith("GET /game1/3/Patch/Zip/data/3_a.bin.z01"));
             }
         }
 

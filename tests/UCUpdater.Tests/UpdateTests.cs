@@ -52,7 +52,7 @@ namespace UCUpdater.Tests
                 Assert.Equal(UC_STATE_CODE.UC_COMPLETE, h.Run());
                 h.AssertInstalled();
                 Assert.False(File.Exists(h.Install + "data/stray.txt"));
-                Assert.Equal(new[] { "GET /game1/3/Patch/Zip/readme.txt.zip" }, h.Server.Requests.Where(r => r.Contains("/Zip/")).ToArray());
+                Assert.StartsWith("GET /game1/3/Patch/Zip/readme.txt.zip", Assert.Single(h.Server.Requests, r => r.Contains("/Zip/")));
             }
         }
     }
