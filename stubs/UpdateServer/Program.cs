@@ -12,7 +12,8 @@ namespace UpdateServer
         private const string Usage =
             "usage: UpdateServer.exe --source DIR --repo DIR --game ID --version N --port TCP --http-port HTTP\n" +
             "  [--forward-source DIR --forward-version N] [--part-size BYTES] [--cdn-cache] [--no-compress]\n" +
-            "  [--rate BYTES_PER_SECOND] [--full-version V] [--full-url URL] [--language ARG] [--launch ARG]";
+            "  [--rate BYTES_PER_SECOND] [--full-version V] [--full-url URL] [--language ARG] [--launch ARG]\n" +
+            "  [--host LOOPBACK_ADDRESS (default 127.0.0.1)]";
 
         public static int Main(string[] args)
         {
@@ -45,6 +46,7 @@ namespace UpdateServer
             };
             var settings = new ServerSettings
             {
+                Host = get("host", "127.0.0.1"),
                 RepositoryRoot = values["repo"],
                 ReleaseVersion = int.Parse(values["version"]),
                 FullDownloadVersion = get("full-version", ""),

@@ -14,6 +14,7 @@ namespace UpdateServer
 {
     public class ServerSettings
     {
+        /// <summary>The loopback address all three servers listen on.</summary>
         public string Host { get; set; } = "127.0.0.1";
         public string RepositoryRoot { get; set; }
         public int ReleaseVersion { get; set; }
