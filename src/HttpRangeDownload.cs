@@ -25,8 +25,8 @@ namespace UCUpdater
                 if (sInfo != null && sInfo.mFs != null && sInfo.mStream != null && sIsSuccess == true)
                 {
                     DebugLog.Write("StopDownload (HR)");
-                    mDownloadCompleteEvent.Set();
                     sIsSuccess = false;
+                    mDownloadCompleteEvent.Set();
                 }
                 else
                 {
@@ -146,8 +146,8 @@ namespace UCUpdater
                     if (sIsSuccess == true)
                     {
                         DebugLog.Write("ReadAsyncCallback info null");
-                        mDownloadCompleteEvent.Set();
                         sIsSuccess = false;
+                        mDownloadCompleteEvent.Set();
                     }
                 }
                 return;
@@ -162,8 +162,8 @@ namespace UCUpdater
                         DebugLog.Write("ReadAsyncCallback sStopThread");
                         info.mFs.Close();
                         info.mStream.Close();
-                        mDownloadCompleteEvent.Set();
                         sIsSuccess = false;
+                        mDownloadCompleteEvent.Set();
                     }
                 }
                 return;

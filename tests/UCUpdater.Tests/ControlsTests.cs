@@ -33,7 +33,7 @@ namespace UCUpdater.Tests
                 Assert.Equal(UC_STATE_CODE.UC_COMPLETE, h.Run(h.Config()));
                 Assert.Equal(3, patchCount);
                 Assert.True(patchSize > 0);
-                Assert.Empty(Directory.GetFiles(h.Install, "*", SearchOption.AllDirectories).Where(f => !f.Contains("/UCUpdater/") && !f.Contains("/UCUpdateLog/")));
+                Assert.DoesNotContain(Directory.GetFiles(h.Install, "*", SearchOption.AllDirectories), f => !f.Contains("/UCUpdater/") && !f.Contains("/UCUpdateLog/"));
 
                 Assert.False(h.Updater.StartPatchFiles(new List<string>()));
                 Assert.True(h.Updater.StartPatchFiles(new List<string> { "readme.txt", "data/a.bin" }));
