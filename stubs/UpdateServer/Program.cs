@@ -51,7 +51,9 @@ namespace UpdateServer
                 ReleaseVersion = int.Parse(values["version"]),
                 FullDownloadVersion = get("full-version", ""),
                 FullDownloadUrl = get("full-url", ""),
-                LanguageArgument = get("language", ""),
+                // A real update server announces in its language answer how it published the repository.
+                LanguageArgument = get("language", "") + (options.CdnCache || options.NoCompress ? "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" : "")
+                    + (options.CdnCache ? "<cdn_cache mode=\"1\"/>" : "") + (options.NoCompress ? "<no_diff_no_compress use=\"on\"/>" : ""),
                 LaunchArgument = get("launch", ""),
                 Rate = int.Parse(get("rate", "0")),
             };
