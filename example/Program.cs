@@ -54,7 +54,8 @@ namespace Example
             }
             callbacks.Finished.WaitOne();
             Console.WriteLine("final state: " + updater.StateCode);
-            Console.WriteLine("error code: " + updater.ErrCode);
+            if (updater.StateCode == UC_STATE_CODE.UC_ERROR)
+                Console.WriteLine("error code: " + updater.ErrCode);
             Console.WriteLine("progress: " + updater.Progress);
             Console.WriteLine("downloaded bytes: " + updater.CurrentTotalDownloadedBytes);
             Console.WriteLine("exe argument: " + updater.ExeArgument);
