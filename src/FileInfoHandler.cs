@@ -54,7 +54,7 @@ namespace UCUpdater
                             {
                                 if(hashMatched)
                                 {
-                                    DownLoadPatchFileInfoMap(mDownloadInfo);
+                                    if(!DownLoadPatchFileInfoMap(mDownloadInfo)) return; //!< error already sent
 
                                     //!< starts verification.
                                     StartChecking(mDownloadInfo.GameID, mDownloadInfo.Version);
@@ -107,8 +107,8 @@ namespace UCUpdater
             return map;
         }
 
-        //!< download path file info map
-        void DownLoadPatchFileInfoMap(DownloadInfo _downloadInfo)
+        //!< download path file info map; false when it failed and an error was sent
+        bool DownLoadPatchFileInfoMap(DownloadInfo _downloadInfo)
         {
             //!< file info map URL.
             string fileInfoMapURL = "http://" + _downloadInfo.RepositoryAddr + "/"
@@ -137,7 +137,7 @@ namespace UCUpdater
                 {
                     string log = "Downloading PathFileInfoMap was failed NAME : " + fileInfoMapURL;
                     mUpdater.ReceiveMsg(new ErrorMsg(UC_ERROR_CODE.UC_ERR_REPOSIT_CONNECT, log));
-                    return;
+                    return false;
                 }
 
                 //!< extract zip file
@@ -149,12 +149,13 @@ namespace UCUpdater
                         {
                             string errorLog = "Failed to decompress file : " + fileInfoMapURL;
                             mUpdater.ReceiveMsg(new ErrorMsg(UC_ERROR_CODE.UC_ERR_FILE_DECOMPRESS, errorLog));
-                            return;
+                            return false;
                         }
                     }
                 }
 
                 FileHandler.Rename(tempFileInfoMapPath, fileInfoMapPath);
+                return true;
             }
             finally
             {
@@ -269,7 +270,7 @@ namespace UCUpdater
             }
 
             //!< only change version
-            DownLoadPatchFileInfoMap(_downloadInfo);
+            if(!DownLoadPatchFileInfoMap(_downloadInfo)) return;
 
             if(mVersionDownFlag == false)
             {
@@ -552,7 +553,11 @@ namespace UCUpdater
                     }
                     catch(Exception exception)
                     {
-                        DebugLog.WriteError("Downloading Separate ignore : " + exception.Message);
+                        DebugLog.WriteError("Downloading Separate exception : " + exception.Message);
+                        mUpdatedFileInfoMap.Save();
+                        string log = "Downloading Process was failed. FILE : " + UCPath.CommonPath + tempInfo.FilePath + tempInfo.FileName + " : " + exception.Message;
+                        mUpdater.ReceiveMsg(new ErrorMsg(UC_ERROR_CODE.UC_ERR_DOWNLOAD_PATCH, log));
+                        return;
                     }
                     finally
                     {
@@ -560,7 +565,7 @@ namespace UCUpdater
                         {
                             for (int i = 0; i < tempInfo.SeparatedCount; ++i)
                             {
-                                FileHandler.DeleteBinaryData(information.FilePath + tempInfo.FileName + string.Format(".z{0:D2}", i + 1));
+                                FileHandler.DeleteBinaryData(information.FilePath + ModifyNameForCDNCache(tempInfo.FileName + string.Format(".z{0:D2}", i + 1)));
                             }
                         }
                     }

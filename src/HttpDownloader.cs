@@ -205,9 +205,10 @@ namespace UCUpdater
                 byte[] data = Encoding.UTF8.GetBytes(content);
                 request.ContentType = "application/x-www-form-urlencoded";
                 request.ContentLength = data.Length;
-                Stream streamWriter = request.GetRequestStream();
-                streamWriter.Write(data, 0, data.Length);
-                streamWriter.Close();
+                using (Stream streamWriter = request.GetRequestStream())
+                {
+                    streamWriter.Write(data, 0, data.Length);
+                }
 
                 using (WebResponse response = request.GetResponse())
                 {

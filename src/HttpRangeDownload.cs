@@ -67,6 +67,13 @@ namespace UCUpdater
                     using (Stream stream = httpResponse.GetResponseStream())
                     using (FileStream fs = new FileStream(dest, FileMode.Open))
                     {
+                        // A server that ignores the range answers 200 with the whole file, which
+                        // then replaces the part file.
+                        if (httpResponse.StatusCode != HttpStatusCode.PartialContent)
+                        {
+                            sStartPoint = 0;
+                            fs.SetLength(0);
+                        }
                         // Appends after the bytes already saved, matching the range start asked of
                         // the server.
                         fs.Seek(sStartPoint, System.IO.SeekOrigin.Begin);
@@ -142,8 +149,9 @@ namespace UCUpdater
                 lock (sDownCompleteLock)
                 {
                     // The sIsSuccess check under the lock makes sure only one path sets the event
-                    // and closes the streams.
-                    if (sIsSuccess == true)
+                    // and closes the streams. An info that Init has emptied belongs to a download
+                    // that has already returned, so its late read leaves the current one alone.
+                    if (sIsSuccess == true && info == null)
                     {
                         DebugLog.Write("ReadAsyncCallback info null");
                         sIsSuccess = false;
@@ -190,12 +198,18 @@ namespace UCUpdater
                     else
                     {
                         // A zero-byte read means the end of the response, so the download finished
-                        // successfully.
-                        sIsSuccess = true;
-                        info.mFs.Close();
-                        info.mStream.Close();
-                        info = null;
-                        mDownloadCompleteEvent.Set();
+                        // successfully, unless a stop got the lock first and already signalled.
+                        lock (sDownCompleteLock)
+                        {
+                            if (sIsSuccess == true)
+                            {
+                                info.mFs.Close();
+                                info.mStream.Close();
+                                info.Init();
+                                info = null;
+                                mDownloadCompleteEvent.Set();
+                            }
+                        }
                     }
                 }
                 else

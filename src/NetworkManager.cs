@@ -279,12 +279,21 @@ namespace UCUpdater
             int len = 0;
             try
             {
-                // Read data from the remote device.
-                len = mSocket.EndReceive(ar);
+                // Read data from the remote device, after what earlier receives of this reply
+                // brought.
+                len = ao.Length + mSocket.EndReceive(ar);
 
                 if (len <= 0 || len > 4096)
                 {
                     DebugLog.Write("reading data ( from socket ) size error : " + len);
+                }
+                // A reply split over several receives is read on into the same buffer until it is
+                // whole.
+                else if (len > ao.Length && IsPartialPacket(ao.Data, len))
+                {
+                    ao.Length = len;
+                    mSocket.BeginReceive(ao.Data, len, ao.Data.Length - len, SocketFlags.None, new AsyncCallback(ReadCallback), ao);
+                    return;
                 }
             }
             catch (SocketException e)
@@ -400,6 +409,16 @@ namespace UCUpdater
             }
         }
 
+        /// <summary>
+        /// True while the first length bytes of data hold less than the packet length in their
+        /// header, and data has room for more.
+        /// </summary>
+        protected static bool IsPartialPacket(byte[] data, int length)
+        {
+            return length > 0 && length < data.Length
+                && (length < UCPacketAssemble.HEADER_LENGTH || length < (data[0] | (data[1] << 8)));
+        }
+
         private bool CompareStringArray(string[] localVersion, string[] serverVersion, int count)
         {
             if (localVersion.Length < count || serverVersion.Length < count)
@@ -462,6 +481,8 @@ namespace UCUpdater
         public const int BUFFER_SIZE = 4096;
 
         public byte[] Data;
+        /// <summary>Bytes of Data already received.</summary>
+        public int Length;
 
         public AsyncObject()
         {

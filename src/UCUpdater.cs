@@ -445,13 +445,17 @@ namespace UCUpdater
 
 			if(mMsgQueue != null)
 			{
-				mMsgQueue.Clear();
+				lock (mMsgLockObject)
+				{
+					mMsgQueue.Clear();
+				}
 			}
 			StopCheckDownloadThread();
 		}
 
 		/// <summary>
-		/// Called from network, file-handler and updater threads; only Enqueue is locked.
+		/// Called from network, file-handler and updater threads; Enqueue, Dequeue and Cancel's
+		/// Clear take the same lock.
 		/// </summary>
 		internal void ReceiveMsg (UCMessage _msg)
 		{
@@ -475,17 +479,16 @@ namespace UCUpdater
 				DebugLog.WriteError("mMsgQueue is null !!");
 				return;
 			}
-			// Count is read outside the lock, and Dequeue relies on this thread being the only
-			// consumer.
-			if (mMsgQueue.Count <= 0)
-			{
-				return;
-			}
-
 			UCMessage msg = null;
 
+			// Count is read under the same lock as Dequeue, so a Cancel that clears the queue
+			// cannot empty it in between.
 			lock (mMsgLockObject)
 			{
+				if (mMsgQueue.Count <= 0)
+				{
+					return;
+				}
 				msg = mMsgQueue.Dequeue();
 			}
 			if (msg == null)
@@ -510,11 +513,10 @@ namespace UCUpdater
 					else
 					{
 						// Example: at 14:05:09 on 3 March 2024 with a random value of 52817, the
-						// name is 20240303020509_52817. The "hh" format gives a 12-hour clock, so
-						// AM and PM times can repeat.
+						// name is 20240303140509_52817 (24-hour clock).
 						Random rand = new Random();
 						int randInt = rand.Next(10000, 99999);
-						mUpdateLogFileName = DateTime.Now.ToString("yyyyMMddhhmmss") + "_" + randInt;
+						mUpdateLogFileName = DateTime.Now.ToString("yyyyMMddHHmmss") + "_" + randInt;
 					}
 					mNetManager.Start();
 					break;

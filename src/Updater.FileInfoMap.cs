@@ -91,9 +91,9 @@ namespace UCUpdater
         {
             get
             {
-                // Starts at 1 so an unloaded or empty map never divides by zero; with 40 files and
-                // 10 still queued this gives 0.75.
-                float progress = (float)(mTotalFileCount - mFileInfoQueue.Count) / (float)mTotalFileCount;
+                // The count starts at 1 and a list with no entries gives 1, so nothing divides by
+                // zero; with 40 files and 10 still queued this gives 0.75.
+                float progress = mTotalFileCount != 0 ? (float)(mTotalFileCount - mFileInfoQueue.Count) / (float)mTotalFileCount : 1f;
 
                 if (progress >= 1f)
                     progress = 1f;

@@ -19,11 +19,12 @@ namespace UCUpdater.Lip
             if(_dataStream == null)
                 return null;
 
-            var sha1 = new SHA1CryptoServiceProvider();
-
-            // SHA-1 gives 20 bytes, so the result is 40 uppercase hex characters without dashes.
-            // Hashing starts at the stream's current position.
-            return BitConverter.ToString(sha1.ComputeHash(_dataStream)).Replace("-", string.Empty);
+            using (var sha1 = new SHA1CryptoServiceProvider())
+            {
+                // SHA-1 gives 20 bytes, so the result is 40 uppercase hex characters without
+                // dashes. Hashing starts at the stream's current position.
+                return BitConverter.ToString(sha1.ComputeHash(_dataStream)).Replace("-", string.Empty);
+            }
         }
 
         /// <summary>

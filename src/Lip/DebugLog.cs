@@ -64,7 +64,7 @@ namespace UCUpdater.Lip
                             _logInfo.Delete();
                             _logInfo.Create().Close();
                         }
-                        string _log = DateTime.Now.ToString("yyyy/MM/dd hh:mm:ss ") + msg;
+                        string _log = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss ") + msg;
                         using (StreamWriter _writer = _logInfo.AppendText())
                         {
                             _writer.WriteLine(_log);

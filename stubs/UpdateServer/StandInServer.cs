@@ -27,6 +27,10 @@ namespace UpdateServer
         public string LaunchArgument { get; set; } = "";
         /// <summary>Repository bytes per second a response is held to; 0: no limit.</summary>
         public int Rate { get; set; }
+        /// <summary>Answers a Range request with the whole file and 200, as a server without Range support does.</summary>
+        public bool IgnoreRange { get; set; }
+        /// <summary>Sends each update-server reply in two halves, as TCP may deliver it.</summary>
+        public bool SplitReplies { get; set; }
     }
 
     public class StandInServer : IDisposable
@@ -119,7 +123,14 @@ namespace UpdateServer
                         PacketPack reply = Answer(assemble.DisAssemble(buffer, length));
                         if (reply == null)
                             return;
-                        client.Send(assemble.Assemble(reply));
+                        byte[] bytes = assemble.Assemble(reply);
+                        int first = Settings.SplitReplies ? bytes.Length / 2 : bytes.Length;
+                        client.Send(bytes, 0, first, SocketFlags.None);
+                        if (first < bytes.Length)
+                        {
+                            Thread.Sleep(50);
+                            client.Send(bytes, first, bytes.Length - first, SocketFlags.None);
+                        }
                     }
                 }
                 catch (Exception e)
@@ -212,7 +223,7 @@ namespace UpdateServer
                 }
                 byte[] data = File.ReadAllBytes(file);
                 long offset = 0;
-                if (range != null && range.StartsWith("bytes=") && range.EndsWith("-"))
+                if (range != null && !Settings.IgnoreRange && range.StartsWith("bytes=") && range.EndsWith("-"))
                 {
                     offset = long.Parse(range.Substring(6, range.Length - 7));
                     if (offset >= data.Length)

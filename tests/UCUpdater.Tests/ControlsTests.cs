@@ -62,6 +62,15 @@ namespace UCUpdater.Tests
                 Assert.Equal(UC_STATE_CODE.UC_COMPLETE, h.WaitEnd());
                 h.AssertInstalled();
                 Assert.Contains("GET /game1/3/Patch/Zip/data/a.bin.zip Range: bytes=" + partLength + "-", h.Server.Requests);
+
+                // A server that ignores Range sends the whole file, which replaces the part file.
+                File.Delete(h.Install + "data/a.bin");
+                File.WriteAllBytes(part, File.ReadAllBytes(h.Settings.RepositoryRoot + "/game1/3/Patch/Zip/data/a.bin.zip").Take(1000).ToArray());
+                h.Settings.Rate = 0;
+                h.Settings.IgnoreRange = true;
+                Assert.Equal(UC_STATE_CODE.UC_COMPLETE, h.Run());
+                h.AssertInstalled();
+                Assert.Contains("GET /game1/3/Patch/Zip/data/a.bin.zip Range: bytes=1000-", h.Server.Requests);
             }
         }
 
@@ -72,14 +81,17 @@ namespace UCUpdater.Tests
             {
                 string part = StartSlow(h);
                 h.Updater.Cancel();
-                Assert.Equal(UC_STATE_CODE.UC_WAIT, h.WaitEnd());
+                Assert.Equal(UC_STATE_CODE.UC_WAIT, h.WaitEnd(settle: false));
                 long partLength = new System.IO.FileInfo(part).Length;
                 Assert.True(partLength > 0);
 
+                // Started as soon as UC_WAIT is reported, so a late read of the cancelled
+                // transfer must not end the new one.
                 Assert.True(SpinWait.SpinUntil(() => h.Updater.Start(), 5000));
                 Assert.Equal(UC_STATE_CODE.UC_COMPLETE, h.WaitEnd());
                 h.AssertInstalled();
-                Assert.Contains("GET /game1/3/Patch/Zip/data/a.bin.zip Range: bytes=" + partLength + "-", h.Server.Requests);
+                Assert.Equal(new[] { "GET /game1/3/Patch/Zip/data/a.bin.zip Range: bytes=0-", "GET /game1/3/Patch/Zip/data/a.bin.zip Range: bytes=" + partLength + "-" },
+                    h.Server.Requests.Where(r => r.Contains("a.bin")).ToArray());
             }
         }
 

@@ -81,13 +81,15 @@ namespace UCUpdater.Tests
             return WaitEnd();
         }
 
-        public UC_STATE_CODE WaitEnd(int timeoutMs = 60000)
+        public UC_STATE_CODE WaitEnd(int timeoutMs = 60000, bool settle = true)
         {
             UC_STATE_CODE state;
             do
             {
                 Assert.True(States.TryTake(out state, timeoutMs), "the updater did not finish");
             } while (state == UC_STATE_CODE.UC_CHECKING || state == UC_STATE_CODE.UC_DOWNLOADING);
+            if (!settle)
+                return state;
             // The updater thread leaves its loop right after the final state is set.
             SpinWait.SpinUntil(() => Updater.sStopThread, 5000);
             Thread.Sleep(100);

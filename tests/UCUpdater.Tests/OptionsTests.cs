@@ -98,6 +98,12 @@ namespace UCUpdater.Tests
                 string text = h.InfoText(address: "127.0.0.2") + ";2;127.0.0.3;127.0.0.1";
                 Assert.Equal(UC_STATE_CODE.UC_COMPLETE, h.Run(h.Config(text)));
                 h.AssertInstalled();
+
+                // Replies split over two TCP segments, the ping's and the exchange's, are read whole.
+                h.Settings.SplitReplies = true;
+                Directory.Delete(h.Install, true);
+                Assert.Equal(UC_STATE_CODE.UC_COMPLETE, h.Run(h.Config(text)));
+                h.AssertInstalled();
             }
         }
 
@@ -119,6 +125,13 @@ namespace UCUpdater.Tests
         {
             using (var h = new Harness().Serve())
             {
+                string patchList = h.Settings.RepositoryRoot + "/game1/3/Patch/PatchFileInfo_game1_3.dat.zip";
+                File.Move(patchList, patchList + ".away");
+                Assert.Equal(UC_STATE_CODE.UC_ERROR, h.Run(h.Config()));
+                Assert.Equal(UC_ERROR_CODE.UC_ERR_REPOSIT_CONNECT, h.Updater.ErrCode);
+                Assert.DoesNotContain(h.Server.Requests, r => r.Contains("/Zip/"));
+                File.Move(patchList + ".away", patchList);
+
                 File.Delete(h.Settings.RepositoryRoot + "/game1/3/Patch/Zip/data/a.bin.zip");
                 Assert.Equal(UC_STATE_CODE.UC_ERROR, h.Run(h.Config()));
                 Assert.Equal(UC_ERROR_CODE.UC_ERR_REPOSIT_CONNECT, h.Updater.ErrCode);

@@ -124,6 +124,13 @@ namespace UCUpdater.UCUpdater.Network
 				mBeforeSend = DateTime.Now.ToLocalTime().Ticks;
 				mSocket.Send(sendBuf, sendBuf.Length, SocketFlags.None);
 				iSize = mSocket.Receive(syncObj.Data, syncObj.Data.Length, SocketFlags.None);
+				// A reply split over several receives is read on until it is whole.
+				int received = iSize;
+				while (received > 0 && IsPartialPacket(syncObj.Data, iSize))
+				{
+					received = mSocket.Receive(syncObj.Data, iSize, syncObj.Data.Length - iSize, SocketFlags.None);
+					iSize += received;
+				}
 				// Ticks are 100 ns units, so 2,500,000 ticks means a 250 ms round trip.
 				mTimeStamp = DateTime.Now.ToLocalTime().Ticks - mBeforeSend;
 			}
