@@ -50,9 +50,20 @@ namespace UCUpdater.Tests
         public Harness Serve(PublishOptions options = null)
         {
             Settings.ReleaseHash = Repository.Publish(Source, Settings.RepositoryRoot, GameId, Settings.ReleaseVersion, options ?? new PublishOptions());
-            Server = new StandInServer(Settings);
-            Server.Start(StandInServer.FreePort(), StandInServer.FreePort());
-            return this;
+            for (int attempt = 0; ; attempt++)
+            {
+                Server = new StandInServer(Settings);
+                try
+                {
+                    Server.Start(StandInServer.FreePort(), StandInServer.FreePort());
+                    return this;
+                }
+                // A probed port can be handed out again, or taken, before the listener binds it.
+                catch (System.Net.Sockets.SocketException) when (attempt < 5)
+                {
+                    Server.Dispose();
+                }
+            }
         }
 
         public string InfoText(string versionCheck = "0;0", string address = "127.0.0.1", string client = "1.3.0")
