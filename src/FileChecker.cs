@@ -4,7 +4,7 @@ namespace UCUpdater
 {
     static class FileChecker
     {
-        public static bool Check(string path, long fileSize, bool isHashCeck, string hashCode)
+        public static bool Check(string path, long fileSize, bool isHashCheck, string hashCode)
         {
             if(!File.Exists(path))
             {
@@ -17,7 +17,7 @@ namespace UCUpdater
                 return false;
             }
 
-            if(false==isHashCeck)
+            if(false==isHashCheck)
             {
                 return true;
             }

@@ -23,7 +23,7 @@ namespace UCUpdater
             mVersionDownFlag = false;
 
             mCdnCacheMode = 0;
-            mNoDiffNoComprssFlag = false;
+            mNoDiffNoCompressFlag = false;
         }
 
         public void Start(DownloadInfo _downloadInfo)
@@ -99,7 +99,7 @@ namespace UCUpdater
             return map;
         }
 
-        //!< load path file info map
+        //!< load patch file info map
         UCUpdater.FileInfoMap.PatchFileInfoMap LoadPatchFileMap(string _gameID, int _version)
         {
             UCUpdater.FileInfoMap.PatchFileInfoMap map = new UCUpdater.FileInfoMap.PatchFileInfoMap();
@@ -107,7 +107,7 @@ namespace UCUpdater
             return map;
         }
 
-        //!< download path file info map; false when it failed and an error was sent
+        //!< download patch file info map; false when it failed and an error was sent
         bool DownLoadPatchFileInfoMap(DownloadInfo _downloadInfo)
         {
             //!< file info map URL.
@@ -192,7 +192,7 @@ namespace UCUpdater
                                 case "no_diff_no_compress":
                                     if(String.Equals(xmlReader.GetAttribute("use"), "on", StringComparison.CurrentCultureIgnoreCase))
                                     {
-                                        mNoDiffNoComprssFlag = true;
+                                        mNoDiffNoCompressFlag = true;
                                     }
                                     break;
                                 default:
@@ -403,7 +403,7 @@ namespace UCUpdater
         }
 
         //!< download file using http
-        public void DownloadUpdate(Queue<FileInfo> _queue, HttpDownloader.DownloadProgess downloadCb, Updater.IDownloadState downloadStateCB)
+        public void DownloadUpdate(Queue<FileInfo> _queue, HttpDownloader.DownloadProgress downloadCb, Updater.IDownloadState downloadStateCB)
         {
             //!< finished
             if (_queue.Count <= 0)
@@ -507,10 +507,10 @@ namespace UCUpdater
                             downloadFileInfo = new System.IO.FileInfo(information.FilePath + cachingName);
 
                             long splitZSize = 0;
-                            UCUpdater.FileInfoMap.PatchFileInfo pathReadInfo = new UCUpdater.FileInfoMap.PatchFileInfo();
-                            if(mPatchInfoMap.AllPatchFileInfoDic.TryGetValue(tempInfo.FilePath + downloadFileName, out pathReadInfo))
+                            UCUpdater.FileInfoMap.PatchFileInfo patchReadInfo = new UCUpdater.FileInfoMap.PatchFileInfo();
+                            if(mPatchInfoMap.AllPatchFileInfoDic.TryGetValue(tempInfo.FilePath + downloadFileName, out patchReadInfo))
                             {
-                                splitZSize = pathReadInfo.FileSize;
+                                splitZSize = patchReadInfo.FileSize;
                             }
                             else
                             {
@@ -576,7 +576,7 @@ namespace UCUpdater
             ChangeDownloadState(UC_DOWNLAOD_STATE_CODE.UC_START_DECOMPRESS, downloadStateCB);
             try
             {
-                if(mNoDiffNoComprssFlag)
+                if(mNoDiffNoCompressFlag)
                 {
                     if(IsStopThread(_queue, tempInfo)) return;
 
@@ -881,6 +881,6 @@ namespace UCUpdater
 
         //!< server flag
         private int mCdnCacheMode;
-        private bool mNoDiffNoComprssFlag;
+        private bool mNoDiffNoCompressFlag;
     }
 } //!< namespace UCUpdater

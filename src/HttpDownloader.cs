@@ -53,8 +53,8 @@ namespace UCUpdater
             }
         }
 
-        public delegate void DownloadProgess(long downloadedBytes);
-        public static bool RequestFile(string uri, string dest, DownloadProgess downloadCb)
+        public delegate void DownloadProgress(long downloadedBytes);
+        public static bool RequestFile(string uri, string dest, DownloadProgress downloadCb)
         {
             // Cleared on every call so the error message left afterwards belongs to this download
             // only.
@@ -71,7 +71,7 @@ namespace UCUpdater
                 // request ends the loop at once.
                 for (uint i = 0; i <= sRetryCnt; i++)
                 {
-                    if (AyncWebClientDownload(uri, dest, downloadCb) == false)
+                    if (AsyncWebClientDownload(uri, dest, downloadCb) == false)
                     {
                         if (Updater.sStopThread)
                         {
@@ -117,7 +117,7 @@ namespace UCUpdater
             return ret;
         }
 
-        private static bool AyncWebClientDownload(string uri, string dest, DownloadProgess downloadCb)
+        private static bool AsyncWebClientDownload(string uri, string dest, DownloadProgress downloadCb)
         {
             if (downloadCb == null)
                 return false;

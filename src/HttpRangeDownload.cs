@@ -26,7 +26,7 @@ namespace UCUpdater
                 {
                     DebugLog.Write("StopDownload (HR)");
                     sIsSuccess = false;
-                    mDownloadCompleteEvent.Set();
+                    sDownloadCompleteEvent.Set();
                 }
                 else
                 {
@@ -35,7 +35,7 @@ namespace UCUpdater
             }
         }
 
-        public static bool HTTPRangeDownload(string uri, string dest, HttpDownloader.DownloadProgess downloadCb)
+        public static bool HTTPRangeDownload(string uri, string dest, HttpDownloader.DownloadProgress downloadCb)
         {
             var fileInfo = new System.IO.FileInfo(dest);
             // exist file
@@ -90,7 +90,7 @@ namespace UCUpdater
                         stream.BeginRead(sBuffer, 0, READ_LENGTH, new AsyncCallback(ReadAsyncCallback), info);
                         // Blocks until a read callback, a stop or an error sets the event; the
                         // callback chain performs all the writing.
-                        mDownloadCompleteEvent.WaitOne();
+                        sDownloadCompleteEvent.WaitOne();
                     }
                     sInfo.Init();
                 }
@@ -135,7 +135,7 @@ namespace UCUpdater
             return sIsSuccess;
         }
 
-        private static AutoResetEvent mDownloadCompleteEvent = new AutoResetEvent(false);
+        private static AutoResetEvent sDownloadCompleteEvent = new AutoResetEvent(false);
 
         /// <summary>
         /// Each completed read writes its chunk and starts the next read, so the download carries
@@ -155,7 +155,7 @@ namespace UCUpdater
                     {
                         DebugLog.Write("ReadAsyncCallback info null");
                         sIsSuccess = false;
-                        mDownloadCompleteEvent.Set();
+                        sDownloadCompleteEvent.Set();
                     }
                 }
                 return;
@@ -171,7 +171,7 @@ namespace UCUpdater
                         info.mFs.Close();
                         info.mStream.Close();
                         sIsSuccess = false;
-                        mDownloadCompleteEvent.Set();
+                        sDownloadCompleteEvent.Set();
                     }
                 }
                 return;
@@ -207,7 +207,7 @@ namespace UCUpdater
                                 info.mStream.Close();
                                 info.Init();
                                 info = null;
-                                mDownloadCompleteEvent.Set();
+                                sDownloadCompleteEvent.Set();
                             }
                         }
                     }
@@ -222,7 +222,7 @@ namespace UCUpdater
                             sIsSuccess = false;
                             info.mFs.Close();
                             info.mStream.Close();
-                            mDownloadCompleteEvent.Set();
+                            sDownloadCompleteEvent.Set();
                         }
                     }
                 }
@@ -248,7 +248,7 @@ namespace UCUpdater
                         sIsSuccess = false;
                         info.mFs.Close();
                         info.mStream.Close();
-                        mDownloadCompleteEvent.Set();
+                        sDownloadCompleteEvent.Set();
                     }
                 }
             }
@@ -258,7 +258,7 @@ namespace UCUpdater
         {
             public FileStream mFs;
             public Stream mStream;
-            public HttpDownloader.DownloadProgess mDownloadCB;
+            public HttpDownloader.DownloadProgress mDownloadCB;
             public string mHeaders;
 
             public void Init()

@@ -621,7 +621,7 @@ namespace UCUpdater
 					// The byte callback is attached only when AllowGetCurrentTotalDownloadedBytes
 					// is set; otherwise CurrentTotalDownloadedBytes stays 0, and the end log and
 					// the stall check never fire.
-					mFileInfoHandler.DownloadUpdate (queue, mConfig.AllowGetCurrentTotalDownloadedBytes ? new HttpDownloader.DownloadProgess(HttpDownloadBytes) : null, mConfig.DownloadStateCb);
+					mFileInfoHandler.DownloadUpdate (queue, mConfig.AllowGetCurrentTotalDownloadedBytes ? new HttpDownloader.DownloadProgress(HttpDownloadBytes) : null, mConfig.DownloadStateCb);
 					if (sStopThread && mCancelFlag)
 					{
 						setStateCode(UC_STATE_CODE.UC_WAIT);
@@ -687,7 +687,7 @@ namespace UCUpdater
 			if (mConfig.DownloadStateCb != null)
 			{
 				// Invoked asynchronously so that a slow callback does not hold up the download.
-				new HttpDownloader.DownloadProgess(mConfig.DownloadStateCb.Downloading).BeginInvoke(downloadBytes, null, null);
+				new HttpDownloader.DownloadProgress(mConfig.DownloadStateCb.Downloading).BeginInvoke(downloadBytes, null, null);
 			}
 		}
 

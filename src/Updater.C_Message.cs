@@ -199,10 +199,10 @@ namespace UCUpdater
         /// <summary>
         /// Sent when the local and release versions differ, with a URL the user can download from.
         /// </summary>
-        internal VersionErrorMsg(string _localVerion, string _releaseVersion, string _downloadURL)
+        internal VersionErrorMsg(string _localVersion, string _releaseVersion, string _downloadURL)
             : base(EMSG_UC.VERSION_ERROR)
         {
-            mLocalVersion = _localVerion;
+            mLocalVersion = _localVersion;
             mReleaseVersion = _releaseVersion;
             mDownloadURL = _downloadURL;
         }

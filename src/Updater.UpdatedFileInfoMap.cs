@@ -29,12 +29,12 @@ namespace UCUpdater
                 return;
             using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.None))
             {
-                using (var writer = new StreamReader(stream, Encoding.Unicode))
+                using (var reader = new StreamReader(stream, Encoding.Unicode))
                 {
                     string readLine;
-                    while (writer.EndOfStream == false)
+                    while (reader.EndOfStream == false)
                     {
-                        readLine = writer.ReadLine();
+                        readLine = reader.ReadLine();
                         if (string.IsNullOrEmpty(readLine) == true)
                             continue;
 

@@ -10,7 +10,7 @@ namespace UCUpdater
         private int mPortNumber;
 
         private string mGameID;
-        private uint mCompnayID;
+        private uint mCompanyID;
 
         private string mClientVersion;
         private int mVersionCheckEnable;
@@ -26,7 +26,7 @@ namespace UCUpdater
             mServerAddress = _addr;
             mPortNumber = _port;
             mGameID = _gameID;
-            mCompnayID = _companyID;
+            mCompanyID = _companyID;
             mClientVersion = _client_version;
             mVersionCheckEnable = _version_check_enable;
             mVersionCheckSequence = _version_check_sequence;
@@ -40,7 +40,7 @@ namespace UCUpdater
             mServerAddress = info[0];
             mPortNumber = int.Parse(info[1]);
             mGameID = info[3];
-            mCompnayID = uint.Parse(info[2]);
+            mCompanyID = uint.Parse(info[2]);
 
             mClientVersion = info[4];
             mVersionCheckEnable = int.Parse(info[5]);
@@ -98,7 +98,7 @@ namespace UCUpdater
         {
             get
             {
-                return mCompnayID;
+                return mCompanyID;
             }
         }
 

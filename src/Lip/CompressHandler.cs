@@ -68,10 +68,10 @@ namespace UCUpdater.Lip
             _inStream.Position = 0;
             _outStream.Position = 0;
 
-            byte[] _prooperties = new byte[5];
-            _inStream.Read(_prooperties, 0, 5);
+            byte[] _properties = new byte[5];
+            _inStream.Read(_properties, 0, 5);
             Decoder _decoder = new Decoder();
-            _decoder.SetDecoderProperties(_prooperties);
+            _decoder.SetDecoderProperties(_properties);
             Int64 _fileLength = 0;
             for (int i = 0; i < 8; i++)
             {

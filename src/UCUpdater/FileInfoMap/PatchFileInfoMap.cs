@@ -91,7 +91,7 @@ namespace UCUpdater.UCUpdater.FileInfoMap
                     string _path = null;
                     string _name = null;
                     string _ext = null;
-                    string _fileName = null;
+                    string _folder = null;
                     string _key = null;
                     // Backslashes become '/' before splitting. Entries with no folder part are
                     // skipped.
@@ -118,19 +118,19 @@ namespace UCUpdater.UCUpdater.FileInfoMap
                         PatchFileInfo _allPatchFileInfo = new PatchFileInfo();
                         _allPatchFileInfo.Init(_path, _name, long.Parse(_line[1]), _line[2], long.Parse(_line[3])%10!=0);
 
-                        // _fileName is the folder after its first '/'. Example: "Zip/abc/" gives
+                        // _folder is the folder after its first '/'. Example: "Zip/abc/" gives
                         // "abc/", so the key for "data.zip" is "abc/data.zip".
                         int _last = 0;
                         _last = _path.IndexOf('/');
                         int _length = _path.Length - (_last+1);
-                        _fileName = _path.Substring(_last+1, _length);
+                        _folder = _path.Substring(_last+1, _length);
 
                         try
                         {
                             // Every line is kept here, split parts included, keyed by folder plus
                             // full name. A duplicate key throws, is logged, and the first entry
                             // wins.
-                            mAllPatchFileInfoDic.Add(_fileName + _name, _allPatchFileInfo);
+                            mAllPatchFileInfoDic.Add(_folder + _name, _allPatchFileInfo);
                         }
                         catch (Exception e)
                         {
@@ -178,7 +178,7 @@ namespace UCUpdater.UCUpdater.FileInfoMap
                             // The list and the dictionary hold the same object, so part sizes
                             // added later show in both. On a duplicate key the entry stays in the
                             // list but not in the dictionary.
-                            mPatchFileInfoDic.Add(_fileName + _key, _patchFileInfo);
+                            mPatchFileInfoDic.Add(_folder + _key, _patchFileInfo);
                         }
                         catch (Exception e)
                         {
