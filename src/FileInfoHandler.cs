@@ -374,7 +374,7 @@ namespace UCUpdater
                 long patchFileSize = 0;
                 try
                 {
-                    UCUpdater.FileInfoMap.PatchFileInfo updatedFileInfo = new UCUpdater.FileInfoMap.PatchFileInfo();
+                    UCUpdater.FileInfoMap.PatchFileInfo updatedFileInfo;
                     if(mPatchInfoMap.PatchFileInfoDic.TryGetValue(tempInfo.FilePath + information.FileName, out updatedFileInfo))
                     {
                         patchFileSize = updatedFileInfo.FileSize;
@@ -507,7 +507,7 @@ namespace UCUpdater
                             downloadFileInfo = new System.IO.FileInfo(information.FilePath + cachingName);
 
                             long splitZSize = 0;
-                            UCUpdater.FileInfoMap.PatchFileInfo patchReadInfo = new UCUpdater.FileInfoMap.PatchFileInfo();
+                            UCUpdater.FileInfoMap.PatchFileInfo patchReadInfo;
                             if(mPatchInfoMap.AllPatchFileInfoDic.TryGetValue(tempInfo.FilePath + downloadFileName, out patchReadInfo))
                             {
                                 splitZSize = patchReadInfo.FileSize;

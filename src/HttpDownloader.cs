@@ -33,8 +33,7 @@ namespace UCUpdater
             fileSize = 0;
             try
             {
-                WebRequest request;
-                request = HttpWebRequest.Create(new Uri(uriString));
+                WebRequest request = HttpWebRequest.Create(new Uri(uriString));
                 request.Method = "HEAD";
                 request.Proxy = null;
                 using (WebResponse response = request.GetResponse())
@@ -140,7 +139,7 @@ namespace UCUpdater
                 {
                     // A 404 for the version file is treated as success, so an absent version file
                     // does not stop the update.
-                    if (IsVersionFile(dest) == true && e.Response is HttpWebResponse && HttpStatusCode.NotFound == ((System.Net.HttpWebResponse)(e.Response)).StatusCode)
+                    if (IsVersionFile(dest) == true && e.Response is HttpWebResponse && HttpStatusCode.NotFound == ((HttpWebResponse)e.Response).StatusCode)
                     {
                         DebugLog.Write(UCPath.SyncUpdateGameVersion + " does not exist.");
                         return true;
@@ -195,8 +194,7 @@ namespace UCUpdater
 
             try
             {
-                WebRequest request;
-                request = HttpWebRequest.Create(new Uri(uriString));
+                WebRequest request = HttpWebRequest.Create(new Uri(uriString));
                 request.Method = "POST";
                 request.Proxy = null;
                 // Two-second timeout so reporting to the log server cannot hold up the update for

@@ -55,8 +55,7 @@ namespace UCUpdater
 
             sIsSuccess = true;
             {
-                HttpWebRequest httpReq;
-                httpReq = (HttpWebRequest)WebRequest.Create(uri);
+                HttpWebRequest httpReq = (HttpWebRequest)WebRequest.Create(uri);
                 // The cast to int limits resuming to offsets below 2 GB.
                 httpReq.AddRange((int)sStartPoint);
                 httpReq.Timeout = 4000;
@@ -87,7 +86,7 @@ namespace UCUpdater
                         sInfo = info;
 
                         stream.ReadTimeout = 4000;
-                        stream.BeginRead(sBuffer, 0, READ_LENGTH, new AsyncCallback(ReadAsyncCallback), info);
+                        stream.BeginRead(sBuffer, OFFSET, READ_LENGTH, new AsyncCallback(ReadAsyncCallback), info);
                         // Blocks until a read callback, a stop or an error sets the event; the
                         // callback chain performs all the writing.
                         sDownloadCompleteEvent.WaitOne();
@@ -192,8 +191,8 @@ namespace UCUpdater
                         }
                         // The shared buffer is written before the next BeginRead so incoming data
                         // cannot overwrite it first.
-                        info.mFs.Write(sBuffer, 0, read);
-                        info.mStream.BeginRead(sBuffer, 0, READ_LENGTH, new AsyncCallback(ReadAsyncCallback), info);
+                        info.mFs.Write(sBuffer, OFFSET, read);
+                        info.mStream.BeginRead(sBuffer, OFFSET, READ_LENGTH, new AsyncCallback(ReadAsyncCallback), info);
                     }
                     else
                     {

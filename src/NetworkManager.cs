@@ -199,7 +199,7 @@ namespace UCUpdater
             }
 
             byte[] data = mAssemble.Assemble(_pack); 
-            if (data == null || data.Length > 4096)
+            if (data == null || data.Length > AsyncObject.BUFFER_SIZE)
             {
                 mUpdater.ReceiveMsg(new ErrorMsg(UC_ERROR_CODE.UC_ERR_PACKET_ASSEMBLE, "Send assemble size error"));
                 return;
@@ -283,7 +283,7 @@ namespace UCUpdater
                 // brought.
                 len = ao.Length + mSocket.EndReceive(ar);
 
-                if (len <= 0 || len > 4096)
+                if (len <= 0 || len > AsyncObject.BUFFER_SIZE)
                 {
                     DebugLog.Write("reading data ( from socket ) size error : " + len);
                 }

@@ -616,7 +616,7 @@ namespace UCUpdater
 					Queue<FileInfo> queue = (msg as HttpDownloadingMsg).FileQueue;
 					// Example: with 10 real files and 4 still queued, progress is 0.6. When no
 					// file needs patching, progress is 1.0, which avoids a division by zero.
-					mProgress = mRealPatchFileCount != 0 ? Math.Min((float)(mRealPatchFileCount - queue.Count) / (float)mRealPatchFileCount, 1.0f) : 1.0f;
+					mProgress = mRealPatchFileCount != 0 ? Math.Min((float)(mRealPatchFileCount - queue.Count) / mRealPatchFileCount, 1.0f) : 1.0f;
 					mCurrentProcessedFileCount = (mRealPatchFileCount - queue.Count);
 					// The byte callback is attached only when AllowGetCurrentTotalDownloadedBytes
 					// is set; otherwise CurrentTotalDownloadedBytes stays 0, and the end log and
@@ -734,8 +734,7 @@ namespace UCUpdater
 				}
 				else if(8 + int.Parse(split[8]) + 1 == length)
 				{
-					UpdaterInfo info = new UpdaterInfo(split);
-					return info;
+					return new UpdaterInfo(split);
 				}
 				else
 				{

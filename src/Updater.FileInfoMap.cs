@@ -93,7 +93,7 @@ namespace UCUpdater
             {
                 // The count starts at 1 and a list with no entries gives 1, so nothing divides by
                 // zero; with 40 files and 10 still queued this gives 0.75.
-                float progress = mTotalFileCount != 0 ? (float)(mTotalFileCount - mFileInfoQueue.Count) / (float)mTotalFileCount : 1f;
+                float progress = mTotalFileCount != 0 ? (float)(mTotalFileCount - mFileInfoQueue.Count) / mTotalFileCount : 1f;
 
                 if (progress >= 1f)
                     progress = 1f;

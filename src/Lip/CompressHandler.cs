@@ -38,7 +38,7 @@ namespace UCUpdater.Lip
 				CoderPropID.MatchFinder,
 				CoderPropID.EndMarker
 			};
-            object[] _propertiesValue    = { (int)_dictionary, (int)_posStateBits, (int)_litContextBits, (int)_litPosBits, (int)_algorithm, (int)_numFastBytes, _mf, _eos };
+            object[] _propertiesValue    = { _dictionary, _posStateBits, _litContextBits, _litPosBits, _algorithm, _numFastBytes, _mf, _eos };
 
             Int64 _length = _inStream.Length;
             Encoder _encoder = new Encoder();

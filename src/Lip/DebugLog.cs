@@ -59,7 +59,7 @@ namespace UCUpdater.Lip
                         System.IO.FileInfo _logInfo = new System.IO.FileInfo(UCPath.LogPath);
                         // Once the log passes 1 MB (1048576 bytes) it is deleted and recreated
                         // empty before appending.
-                        if (_logInfo.Length > global::UCUpdater.UCUpdater.Common.Common.MBByte)
+                        if (_logInfo.Length > Common.MBByte)
                         {
                             _logInfo.Delete();
                             _logInfo.Create().Close();

@@ -120,8 +120,7 @@ namespace UCUpdater.UCUpdater.FileInfoMap
 
                         // _folder is the folder after its first '/'. Example: "Zip/abc/" gives
                         // "abc/", so the key for "data.zip" is "abc/data.zip".
-                        int _last = 0;
-                        _last = _path.IndexOf('/');
+                        int _last = _path.IndexOf('/');
                         int _length = _path.Length - (_last+1);
                         _folder = _path.Substring(_last+1, _length);
 

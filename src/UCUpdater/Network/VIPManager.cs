@@ -109,10 +109,9 @@ namespace UCUpdater.UCUpdater.Network
 				Release();
 				return;
 			}
-			byte[] sendBuf = null;
-			sendBuf = mAssemble.Assemble(_pack);
+			byte[] sendBuf = mAssemble.Assemble(_pack);
 			// Sync packets are limited to 4096 bytes.
-			if (sendBuf == null || sendBuf.Length > 4096)
+			if (sendBuf == null || sendBuf.Length > SyncObject.BUFFER_SIZE)
 			{
 				mUpdater.ReceiveMsg(new ErrorMsg(UC_ERROR_CODE.UC_ERR_PACKET_ASSEMBLE, "Send assemble size error"));
 				return;
